@@ -15,6 +15,7 @@ namespace SummonSnapshotMod
         private bool allowGoobo;
         private bool missingSlotLogged;
         private float interval = 0.25f;
+        private Func<bool> autoUse;
 
         /// <summary>
         /// Matches by name or token, case-insensitive; a null def is not clone equipment.
@@ -37,11 +38,11 @@ namespace SummonSnapshotMod
             return display.Contains("gummy") || display.Contains("goobo") || name.Contains("gummy") || name.Contains("goob") || masterName.Contains("gummy") || masterName.Contains("goob");
         }
 
-        public void Initialize(float seconds, bool allowGooboEquipment)
+        public void Initialize(float seconds, Func<bool> autoUseEnabled)
         {
             // The interval has a floor of 0.1 seconds; 0 or a negative value becomes 0.1.
             interval = Mathf.Max(0.1f, seconds);
-            allowGoobo = allowGooboEquipment;
+            autoUse = autoUseEnabled;
         }
 
         private void FixedUpdate()
@@ -89,6 +90,8 @@ namespace SummonSnapshotMod
                     return;
                 }
             }
+            // Fires by itself only while the predicate (legacy independent auto-use) is true.
+            if (!autoUse()) return;
             EquipmentIndex index = body.inventory.currentEquipmentIndex;
             if (index == EquipmentIndex.None) return;
             EquipmentDef def = EquipmentCatalog.GetEquipmentDef(index);
