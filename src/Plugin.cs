@@ -1065,7 +1065,7 @@ namespace SummonSnapshotMod
         {
             damageExcludedNames.Clear();
             foreach (var raw in (damageExclusions.Value ?? "").Split(','))
-                if (raw.Trim().Length > 0) damageExcludedNames.Add(raw.Trim());
+                if (raw.Trim().Length > 0) damageExcludedNames.Add(raw.Trim().ToLowerInvariant());
         }
 
         /// <summary>
