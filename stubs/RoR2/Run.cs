@@ -46,7 +46,6 @@ namespace RoR2.UI
     {
         public HGTextMeshProUGUI nameLabel;
         public ItemInventoryDisplay itemInventoryDisplay;
-        public CharacterMaster master { get; private set; }
 
         void Awake()
         {
@@ -56,7 +55,6 @@ namespace RoR2.UI
 
         public void SetMaster(CharacterMaster newMaster)
         {
-            master = newMaster;
             nameLabel.text = Util.GetBestMasterName(newMaster);
             itemInventoryDisplay.SetSubscribedInventory(newMaster ? newMaster.inventory : null);
         }

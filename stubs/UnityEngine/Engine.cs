@@ -70,8 +70,6 @@ namespace UnityEngine
             frameCount++;
             pressedKeys.Clear(); pressedKeys.UnionWith(queuedKeys); queuedKeys.Clear();
             clicks.Clear(); clicks.AddRange(queuedClicks); queuedClicks.Clear();
-            Time.unscaledDeltaTime = seconds;
-            Time.deltaTime = seconds * Time.timeScale;
             unscaledTime += seconds;
             time += seconds * Time.timeScale;
             RunStarts();
@@ -296,11 +294,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time => (float)Engine.time;
         public static float fixedTime => (float)Engine.fixedTime;
         public static float unscaledTime => (float)Engine.unscaledTime;
-        public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         /// <summary>
         /// 0 stops fixed steps and scaled time; unscaled time always runs.

@@ -7,7 +7,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
     }
 
     public static class LayerMask
@@ -25,11 +24,10 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// An axis-aligned box of the given size around the object's position plus center.
+    /// An axis-aligned box of the given size around the object's position.
     /// </summary>
     public sealed class BoxCollider : Component
     {
-        public Vector3 center;
         public Vector3 size = Vector3.one;
     }
 
@@ -45,10 +43,10 @@ namespace UnityEngine
             foreach (var obj in Engine.FindAll<BoxCollider>())
             {
                 if (!obj.gameObject.activeInHierarchy || (layerMask & (1 << obj.gameObject.layer)) == 0) continue;
-                Vector3 min = obj.transform.position + obj.center - obj.size * 0.5f, max = min + obj.size;
+                Vector3 min = obj.transform.position - obj.size * 0.5f, max = min + obj.size;
                 if (!Intersect(origin, dir, min, max, out float distance) || distance > maxDistance || distance >= best) continue;
                 best = distance;
-                hitInfo = new RaycastHit { point = origin + dir * distance, distance = distance };
+                hitInfo = new RaycastHit { point = origin + dir * distance };
             }
             return best != float.MaxValue;
         }
