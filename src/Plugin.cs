@@ -257,7 +257,7 @@ namespace SummonSnapshotMod
             // This must be checked before the new key is bound, because Bind creates the entry.
             // The legacy string is copied only on the first launch where the enum key did not
             // exist yet, so later edits to the enum are never overwritten.
-            bool gunnerModeMigrated = Config.ContainsKey(new ConfigDefinition("Summons", "StationaryGunnerMode"));
+            bool gunnerModeMigrated = System.IO.File.Exists(Config.ConfigFilePath) && Array.Exists(System.IO.File.ReadAllLines(Config.ConfigFilePath), line => line.Split('=')[0].Trim() == "StationaryGunnerMode");
             stationaryGunnerMode = Config.Bind("Summons", "StationaryGunnerMode", GunnerMode.Everyone,
                 "Who inherits items on purchased stationary Gunner Turrets: Everyone, OperatorPurchasedOnly, or OperatorAndEnforcerOnly.");
             // Any unrecognized legacy text maps to Everyone.
@@ -349,7 +349,7 @@ namespace SummonSnapshotMod
             var legacyGunnerTether = Config.Bind("GunnerTurrets", "TetherPlacement", "Spread Around Owner", "Legacy selection; migrated to TetherPlacementMode.");
             // Same ordering rule as the gunner-mode migration: the check comes before Bind creates
             // the key.
-            bool gunnerTetherMigrated = Config.ContainsKey(new ConfigDefinition("GunnerTurrets", "TetherPlacementMode"));
+            bool gunnerTetherMigrated = System.IO.File.Exists(Config.ConfigFilePath) && Array.Exists(System.IO.File.ReadAllLines(Config.ConfigFilePath), line => line.Split('=')[0].Trim() == "TetherPlacementMode");
             gunnerTetherPlacement = Config.Bind("GunnerTurrets", "TetherPlacementMode", TetherMode.SpreadAroundOwner,
                 "SpreadAroundOwner avoids stacking turrets; SameSpot uses legacy placement.");
             // Any legacy text other than "Same Spot" maps to SpreadAroundOwner.

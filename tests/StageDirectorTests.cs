@@ -142,6 +142,8 @@ namespace SummonSnapshotMod.Tests
             Setting<bool>("StageSpawns", "EnableUpgradedDroneSpawns").Value = true;
             Setting<bool>("StageSpawns", "LevelByDirectorCredits").Value = false;
             Assert.Single(Populate(0, Card("Drone5Broken", "Drone5Master")));
+            Setting<bool>("StageSpawns", "LevelByDirectorCredits").Value = true;
+            Assert.Equal(3, Populate(0, Card("Drone1Broken", "Drone1Master")).Length);
         }
 
         [Fact]

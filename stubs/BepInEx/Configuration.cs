@@ -136,7 +136,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key) || saved.ContainsKey(key);
+        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator()
         {
