@@ -37,23 +37,21 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
-        public string Description { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, ConfigDescription description, Type settingType, object defaultValue)
+        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, ConfigDescription description, Type settingType)
         {
-            ConfigFile = file; Definition = definition; Description = description; SettingType = settingType; DefaultValue = defaultValue;
+            ConfigFile = file; Definition = definition; Description = description; SettingType = settingType;
         }
 
         public ConfigFile ConfigFile { get; }
         public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
     }
 
@@ -62,7 +60,7 @@ namespace BepInEx.Configuration
         T value;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, ConfigDescription description, T defaultValue)
-            : base(file, definition, description, typeof(T), defaultValue)
+            : base(file, definition, description, typeof(T))
         {
             value = Clamp(defaultValue);
         }
@@ -169,18 +167,12 @@ namespace BepInEx.Configuration
             foreach (var definition in order) if (!sections.Contains(definition.Section)) sections.Add(definition.Section);
             foreach (string section in sections)
             {
-                text.Append('[').Append(section).Append("]\n\n");
+                text.Append('[').Append(section).Append("]\n");
                 foreach (var definition in order)
                 {
                     if (definition.Section != section) continue;
-                    if (entries.TryGetValue(definition, out var entry))
-                    {
-                        text.Append("## ").Append(entry.Description.Description).Append('\n');
-                        text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
-                        text.Append("# Default value: ").Append(Format(entry.DefaultValue)).Append('\n');
-                        text.Append(definition.Key).Append(" = ").Append(Format(entry.BoxedValue)).Append("\n\n");
-                    }
-                    else text.Append(definition.Key).Append(" = ").Append(saved[definition]).Append("\n\n");
+                    string value = entries.TryGetValue(definition, out var entry) ? Format(entry.BoxedValue) : saved[definition];
+                    text.Append(definition.Key).Append(" = ").Append(value).Append('\n');
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));

@@ -28,7 +28,7 @@ namespace BepInEx.Logging
         void Log(LogLevel level, object data)
         {
             string message = data?.ToString() ?? "";
-            Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(16) + "] " + message);
+            Console.WriteLine(level + ": " + SourceName + ": " + message);
             foreach (var listener in Logger.Listeners.ToArray()) listener(level, SourceName, message);
         }
     }

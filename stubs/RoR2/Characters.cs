@@ -59,7 +59,7 @@ namespace RoR2
     public class CharacterBody : MonoBehaviour
     {
         [Flags]
-        public enum BodyFlags { None = 0, Drone = 1 << 11 }
+        public enum BodyFlags { None, Drone }
 
         public CharacterMaster master;
         public BodyIndex bodyIndex = BodyIndex.None;

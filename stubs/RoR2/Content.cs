@@ -129,14 +129,14 @@ namespace RoR2
         /// </summary>
         public static void Load(ContentPack content)
         {
-            DLC1Content.Items.EquipmentMagazineVoid = MakeItem("EquipmentMagazineVoid", "ITEM_EQUIPMENTMAGAZINEVOID_NAME", false);
-            DLC3Content.Items.DroneUpgradeHidden = MakeItem("DroneUpgradeHidden", "ITEM_DRONEUPGRADEHIDDEN_NAME", true);
-            RoR2Content.BodyPrefabs.Drone1Body = MakeDroneBody("Drone1Body", "DRONE_GUNNER_BODY_NAME");
-            RoR2Content.BodyPrefabs.Drone2Body = MakeDroneBody("Drone2Body", "DRONE_HEALING_BODY_NAME");
-            DLC3Content.BodyPrefabs.HaulerDroneBody = MakeDroneBody("HaulerDroneBody", "HAULERDRONE_BODY_NAME");
-            DLC3Content.BodyPrefabs.DTGunnerDroneBody = MakeDroneBody("DTGunnerDroneBody", "DTGUNNERDRONE_BODY_NAME");
-            DLC3Content.BodyPrefabs.DTHealingDroneBody = MakeDroneBody("DTHealingDroneBody", "DTHEALINGDRONE_BODY_NAME");
-            DLC3Content.BodyPrefabs.DTHaulerDroneBody = MakeDroneBody("DTHaulerDroneBody", "DTHAULERDRONE_BODY_NAME");
+            DLC1Content.Items.EquipmentMagazineVoid = MakeItem("EquipmentMagazineVoid", false);
+            DLC3Content.Items.DroneUpgradeHidden = MakeItem("DroneUpgradeHidden", true);
+            RoR2Content.BodyPrefabs.Drone1Body = MakeDroneBody("Drone1Body");
+            RoR2Content.BodyPrefabs.Drone2Body = MakeDroneBody("Drone2Body");
+            DLC3Content.BodyPrefabs.HaulerDroneBody = MakeDroneBody("HaulerDroneBody");
+            DLC3Content.BodyPrefabs.DTGunnerDroneBody = MakeDroneBody("DTGunnerDroneBody");
+            DLC3Content.BodyPrefabs.DTHealingDroneBody = MakeDroneBody("DTHealingDroneBody");
+            DLC3Content.BodyPrefabs.DTHaulerDroneBody = MakeDroneBody("DTHaulerDroneBody");
             ItemCatalog.items.AddRange(content.itemDefs);
             ItemCatalog.items.Add(DLC1Content.Items.EquipmentMagazineVoid);
             ItemCatalog.items.Add(DLC3Content.Items.DroneUpgradeHidden);
@@ -158,22 +158,22 @@ namespace RoR2
             onLoad?.Invoke();
         }
 
-        static ItemDef MakeItem(string name, string token, bool hidden)
+        static ItemDef MakeItem(string name, bool hidden)
         {
             var item = ScriptableObject.CreateInstance<ItemDef>();
-            item.name = name; item.nameToken = token; item.hidden = hidden;
+            item.name = name; item.nameToken = name.ToUpperInvariant() + "_NAME"; item.hidden = hidden;
             return item;
         }
 
         /// <summary>
         /// An inactive prefab: a drone body with health and a team.
         /// </summary>
-        static GameObject MakeDroneBody(string name, string token)
+        static GameObject MakeDroneBody(string name)
         {
             var prefab = new GameObject(name);
             prefab.SetActive(false);
             var body = prefab.AddComponent<CharacterBody>();
-            body.baseNameToken = token;
+            body.baseNameToken = name.ToUpperInvariant() + "_NAME";
             body.bodyFlags = CharacterBody.BodyFlags.Drone;
             prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();

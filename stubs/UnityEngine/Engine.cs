@@ -309,7 +309,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum KeyCode { None = 0, Tab = 9, F8 = 289, F9 = 290 }
+    public enum KeyCode { None, Tab, F8, F9 }
 
     public static class Input
     {
@@ -318,8 +318,8 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
-        public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
+        public static void Log(object message) => Console.WriteLine("Info: Unity: " + message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: Unity: " + message);
+        public static void LogError(object message) => Console.WriteLine("Error: Unity: " + message);
     }
 }

@@ -11,7 +11,7 @@ namespace UnityEngine
 
     public static class LayerMask
     {
-        static readonly string[] layers = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "", "", "", "World" };
+        static readonly string[] layers = { "Default", "World" };
 
         public static int NameToLayer(string name) => Array.IndexOf(layers, name);
 
