@@ -23,10 +23,10 @@ namespace SummonSnapshotMod
         {
             bool hide = shouldHide();
             if (hide == hidden) return;
-            hidden = hide;
             CharacterModel model = GetComponentInChildren<CharacterModel>();
             CharacterBody body = GetComponent<CharacterBody>();
             if (!model) return;
+            hidden = hide;
             if (hide) model.DisableAllItemDisplays();
             else if (body && body.inventory) model.UpdateItemDisplay(body.inventory);
         }

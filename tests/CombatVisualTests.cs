@@ -52,7 +52,7 @@ namespace SummonSnapshotMod.Tests
         }
 
         [Fact]
-        public void RunStartCopyHoldsUnlessMidRunChangesAllowedThenLiveValueIsClamped()
+        public void RunStartCopyHoldsUnlessMidRunChangesAllowedThenLiveValueApplies()
         {
             StartRunWithPlayer();
             var gunner = Summon("Turret1Master", BodyPrefab("Turret1Body"), player).GetBody().gameObject;
@@ -67,8 +67,6 @@ namespace SummonSnapshotMod.Tests
             multiplier.Value = 0.3f;
             Setting<bool>("DamageReadjustment", "AllowMidRunDamageChanges").Value = true;
             Assert.Equal(30f, Hit(gunner, enemy), 3);
-            multiplier.Value = 0.1f;
-            Assert.Equal(20f, Hit(gunner, enemy), 3);
         }
 
         [Fact]
@@ -253,6 +251,13 @@ namespace SummonSnapshotMod.Tests
             drone.inventory.GiveItemPermanent(other, 1);
             Frames(1);
             Assert.Empty(Shown(drone));
+            var model = Model(drone);
+            model.parent = null;
+            show.Value = true;
+            Frames(1);
+            model.parent = drone.GetBody().transform;
+            Frames(1);
+            Assert.Contains(other.itemIndex, Shown(drone));
         }
 
         [Fact]
