@@ -1,4 +1,5 @@
 using System.IO;
+using UnityEngine;
 using Xunit;
 
 namespace SummonSnapshotMod.Tests
@@ -21,8 +22,13 @@ namespace SummonSnapshotMod.Tests
             Assert.Empty(AttachedHandlers());
 
             EditConfigFile("Summons", "StationaryGunnerMode", "Everyone");
+            EditConfigFile("Inspector", "ToggleHotkey", "F9");
             LoadPlugin();
             Assert.Equal("Everyone", Entry("Summons", "StationaryGunnerMode").BoxedValue.ToString());
+            StartRun();
+            Engine.PressKey(KeyCode.F9);
+            Engine.Frame();
+            Assert.Contains(Engine.Screen, line => line.Contains("INVENTORY INSPECTOR"));
         }
     }
 }

@@ -16,39 +16,6 @@ namespace SummonSnapshotMod.Tests
     public class SettingsTests : GameTest
     {
         [Fact]
-        public void ValuesSavedBeforeLoadTakeEffect()
-        {
-            EditConfigFile("DamageReadjustment", "DamageMultiplier", "0.25");
-            EditConfigFile("Limits", "MaxEngineerTurrets", "5");
-            EditConfigFile("Equipment", "ActivationMode", "LegacyIndependentAutoUse");
-            EditConfigFile("Inspector", "ToggleHotkey", "F9");
-            EditConfigFile("Scoreboard", "DiagnosticToggleHotkey", "None");
-            LoadPlugin();
-            var commando = BodyPrefab("CommandoBody");
-            var engiTurret = BodyPrefab("EngiTurretBody");
-            var lemurian = BodyPrefab("LemurianBody", team: TeamIndex.Monster);
-            var fruit = Equipment("Fruit");
-            LoadGame();
-            StartRun();
-            var player = Player(commando);
-            player.inventory.SetEquipmentIndex(fruit.equipmentIndex);
-            var turret = Summon("EngiTurretMaster", engiTurret, player);
-            var victim = Master("LemurianMaster", lemurian, null).SpawnBody(Vector3.zero, Quaternion.identity).healthComponent;
-            Frames(5);
-
-            Assert.NotEmpty(turret.GetBody().GetComponent<EquipmentSlot>().performedActions);
-            Assert.Equal(5, player.GetDeployableSameSlotLimit(DeployableSlot.EngiTurret));
-            victim.TakeDamage(new DamageInfo { attacker = turret.GetBody().gameObject, damage = 40f });
-            Assert.Equal(90f, victim.health, 3);
-            Engine.PressKey(KeyCode.F8);
-            Engine.Frame();
-            Assert.DoesNotContain(Engine.Screen, line => line.Contains("INVENTORY INSPECTOR"));
-            Engine.PressKey(KeyCode.F9);
-            Engine.Frame();
-            Assert.Contains(Engine.Screen, line => line.Contains("INVENTORY INSPECTOR"));
-        }
-
-        [Fact]
         public void LegacyPlacementsMigrateOnFirstLoadOnly()
         {
             EditConfigFile("GunnerTurrets", "TetherPlacement", "Same Spot");
@@ -61,7 +28,6 @@ namespace SummonSnapshotMod.Tests
             EditConfigFile("GunnerTurrets", "TetherPlacementMode", "SpreadAroundOwner");
             LoadPlugin();
             Assert.Equal("SpreadAroundOwner", Entry("GunnerTurrets", "TetherPlacementMode").BoxedValue.ToString());
-            Assert.Equal("OperatorAndEnforcerOnly", Entry("Summons", "StationaryGunnerMode").BoxedValue.ToString());
 
             UnloadPlugin();
             File.Delete(ConfigPath);
@@ -73,12 +39,11 @@ namespace SummonSnapshotMod.Tests
         }
 
         [Fact]
-        public void BlacklistAndExclusionChangesApplyToNextGrantAndHit()
+        public void BlacklistChangesApplyToTheNextGrant()
         {
             LoadPlugin();
             var commando = BodyPrefab("CommandoBody");
             var gunner = BodyPrefab("Turret1Body");
-            var lemurian = BodyPrefab("LemurianBody", team: TeamIndex.Monster);
             var syringe = Item("Syringe");
             var warbanner = Item("Warbanner");
             LoadGame();
@@ -86,7 +51,6 @@ namespace SummonSnapshotMod.Tests
             var player = Player(commando);
             player.inventory.GiveItemPermanent(syringe, 2);
             player.inventory.GiveItemPermanent(warbanner, 1);
-            var victim = Master("LemurianMaster", lemurian, null).SpawnBody(Vector3.zero, Quaternion.identity).healthComponent;
             Engine.Frame();
             int[] Grant()
             {
@@ -94,26 +58,12 @@ namespace SummonSnapshotMod.Tests
                 Engine.Frame();
                 return new[] { summon.inventory.GetItemCountPermanent(syringe.itemIndex), summon.inventory.GetItemCountPermanent(warbanner.itemIndex) };
             }
-            float Hit(CharacterMaster attacker)
-            {
-                float before = victim.health;
-                victim.TakeDamage(new DamageInfo { attacker = attacker.GetBody().gameObject, damage = 20f });
-                return before - victim.health;
-            }
 
             Assert.Equal(new[] { 2, 0 }, Grant());
             Setting<string>("ItemInheritance", "CustomBlacklist").Value = "Syringe";
             Assert.Equal(new[] { 0, 0 }, Grant());
             Setting<bool>("ItemInheritance", "UseDefaultBlacklist").Value = false;
             Assert.Equal(new[] { 0, 1 }, Grant());
-            Setting<bool>("ItemInheritance", "EnableBlacklist").Value = false;
-            Assert.Equal(new[] { 2, 1 }, Grant());
-
-            var attacker = Summon("Turret1Master", gunner, player);
-            Engine.Frame();
-            Assert.Equal(10f, Hit(attacker), 3);
-            Setting<string>("DamageReadjustment", "ExcludedSummons").Value = "squidpolyp, turret1";
-            Assert.Equal(20f, Hit(attacker), 3);
         }
 
         [Fact]

@@ -131,9 +131,11 @@ namespace SummonSnapshotMod.Tests
                 owner.inventory.GiveItemPermanent(syringe, 1);
                 owner.inventory.SetEquipmentIndex(fruit.equipmentIndex);
             }
-            var clone = Flower(player, "GummyCloneMaster");
+            var original = Flower(player);
+            Frames(2);
+            var clone = Summon("GummyCloneMaster", original.GetBody().gameObject, player);
             clone.inventory.SetEquipmentIndex(fruit.equipmentIndex);
-            var activator = clone.GetBody().gameObject.AddComponent(typeof(Plugin).Assembly.GetType("SummonSnapshotMod.AutoEquipment"));
+            var activator = clone.GetBody().GetComponents<MonoBehaviour>().Single(c => c.GetType().Name == "AutoEquipment");
             var nested = Flower(Turret(player));
             nested.inventory.SetEquipmentIndex(goobo.equipmentIndex);
             var monsters = Flower(monster);
