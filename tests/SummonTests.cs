@@ -21,7 +21,7 @@ namespace SummonSnapshotMod.Tests
 
         CharacterMaster Turret(CharacterMaster owner, string name = "EngiTurretMaster") => Summon(name, turretPrefab, owner);
 
-        CharacterMaster Flower(CharacterMaster owner, string name = "ProliferationFlowerTurretMaster") => Summon(name, flowerPrefab, owner);
+        CharacterMaster Flower(CharacterMaster owner) => Summon("ProliferationFlowerTurretMaster", flowerPrefab, owner);
 
         CharacterMaster LoadWithPlayer(EquipmentDef equipment = null, string bodyName = "CommandoBody")
         {
