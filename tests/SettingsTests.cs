@@ -26,8 +26,10 @@ namespace SummonSnapshotMod.Tests
 
             UnloadPlugin();
             EditConfigFile("GunnerTurrets", "TetherPlacementMode", "SpreadAroundOwner");
+            EditConfigFile("Summons", "StationaryGunnerMode", "OperatorPurchasedOnly");
             LoadPlugin();
             Assert.Equal("SpreadAroundOwner", Entry("GunnerTurrets", "TetherPlacementMode").BoxedValue.ToString());
+            Assert.Equal("OperatorPurchasedOnly", Entry("Summons", "StationaryGunnerMode").BoxedValue.ToString());
 
             UnloadPlugin();
             File.Delete(ConfigPath);
