@@ -1362,6 +1362,7 @@ namespace SummonSnapshotMod
                         var donorBody = donor.GetBody(); if (donorBody) UnityEngine.Networking.NetworkServer.Destroy(donorBody.gameObject);
                         // The donor is removed from every tracking map, so no later sync writes to
                         // it.
+                        if (inheritedItems.TryGetValue(donor, out List<ItemIndex> donorItems)) foreach (ItemIndex item in donorItems) inheritedCounts.Remove(new SnapshotKey(donor, item));
                         UnityEngine.Networking.NetworkServer.Destroy(donor.gameObject); inheritedItems.Remove(donor); processed.Remove(donor); ownedEligibleSummons.Remove(donor); ownedOperatorDrones.Remove(donor); ownedStationaryTurrets.Remove(donor); combined = true;
                         Logger.LogInfo("[GUNNER TURRET COMBINER] owner=" + RoR2.Util.GetBestMasterName(keeperOwner) + " turret=" + keeper.name + " level=" + (1 + keeper.inventory.GetItemCountEffective(RoR2.DLC3Content.Items.DroneUpgradeHidden)) + " donor=" + donor.name);
                     }
@@ -1434,6 +1435,7 @@ namespace SummonSnapshotMod
                         used.Add(master); used.Add(partner);
                         master.inventory.GiveItemPermanent(RoR2.DLC3Content.Items.DroneUpgradeHidden, 1);
                         var donorBody = partner.GetBody(); if (donorBody) UnityEngine.Networking.NetworkServer.Destroy(donorBody.gameObject);
+                        if (inheritedItems.TryGetValue(partner, out List<ItemIndex> partnerItems)) foreach (ItemIndex item in partnerItems) inheritedCounts.Remove(new SnapshotKey(partner, item));
                         UnityEngine.Networking.NetworkServer.Destroy(partner.gameObject); inheritedItems.Remove(partner); processed.Remove(partner); ownedEligibleSummons.Remove(partner); ownedOperatorDrones.Remove(partner); ownedStationaryTurrets.Remove(partner); combined = true;
                         Logger.LogInfo("[NATIVE COMBINER] owner=" + RoR2.Util.GetBestMasterName(master.minionOwnership.ownerMaster) + " drone=" + displayName + " master=" + master.name + " level=" + (1 + master.inventory.GetItemCountEffective(RoR2.DLC3Content.Items.DroneUpgradeHidden)) + " donor=" + donor + " donor removed over network.");
                         // One partner per master; the next unused master starts a new pair.
