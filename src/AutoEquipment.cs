@@ -1,9 +1,7 @@
-using BepInEx;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using System;
-using System.Linq;
 
 namespace SummonSnapshotMod
 {

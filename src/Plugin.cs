@@ -19,7 +19,6 @@ namespace SummonSnapshotMod
     [BepInDependency("com.bepis.r2api.prefab", BepInDependency.DependencyFlags.HardDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
-        public Plugin() { }
         ConfigEntry<bool> rexFlowers;
         ConfigEntry<bool> engineerEquipment;
         ConfigEntry<bool> squidItems;
