@@ -1587,11 +1587,10 @@ namespace SummonSnapshotMod
         bool ShouldSkipInheritedItem(ItemDef def)
         {
             if (!def || def.hidden) return true;
-            string rawName = ((def.name + " " + def.nameToken).ToLowerInvariant());
+            string name = (def.name + " " + def.nameToken).ToLowerInvariant();
             string language = RoR2.Language.GetString(def.nameToken ?? "");
-            if (rawName.Contains("hex") || (language ?? "").IndexOf("hex", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-            string name = ((def.name + " " + def.nameToken).ToLowerInvariant());
-            if (name.Contains("vengefulspirit") || NormalizeBlacklistName(RoR2.Language.GetString(def.nameToken ?? "")) == "vengefulspirit") return true;
+            if (name.Contains("hex") || (language ?? "").IndexOf("hex", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+            if (name.Contains("vengefulspirit") || NormalizeBlacklistName(language) == "vengefulspirit") return true;
             if (!enableItemBlacklist.Value) return false;
             if (useDefaultItemBlacklist.Value && IsUnsafeSummonItem(def)) return true;
             return customBlockedNames.Contains(def.name ?? "") || customBlockedNames.Contains(def.nameToken ?? "");
@@ -2121,13 +2120,13 @@ namespace SummonSnapshotMod
             if ((IsFocusStationary(master, allyBody) || IsEngineerTurret(master, allyBody)) && enemy.bestHurtBox && allyBody.inputBank)
             {
                 float stationaryRange = Mathf.Max(0f, focusStationaryRange.Value);
-                Vector3 native = enemy.bestHurtBox.transform.position - allyBody.inputBank.aimOrigin;
+                Vector3 aim = enemy.bestHurtBox.transform.position - allyBody.inputBank.aimOrigin;
                 // Aim is forced only for Engineer turrets, or when the target is within the
                 // stationary range.
-                if (native.sqrMagnitude > .0001f &&
+                if (aim.sqrMagnitude > .0001f &&
                     (IsEngineerTurret(master, allyBody) ||
                      (targetBody.corePosition - allyBody.corePosition).sqrMagnitude <= stationaryRange * stationaryRange))
-                    allyBody.inputBank.aimDirection = native.normalized;
+                    allyBody.inputBank.aimDirection = aim.normalized;
             }
             if (focusOrders.TryGetValue(master, out FocusOrder diagnosticOrder) && diagnosticOrder != null && Time.fixedTime >= diagnosticOrder.nextDiagnostic)
             {
@@ -2388,10 +2387,10 @@ namespace SummonSnapshotMod
                 var owner = summon.minionOwnership.ownerMaster;
                 if (!owner || !owner.inventory || !owner.GetComponent<PlayerCharacterMasterController>()) { stale.Add(summon); continue; }
                 if (summon.inventory.currentEquipmentIndex != pair.Value) { stale.Add(summon); continue; }
-                var affix = owner.inventory.currentEquipmentIndex; var repeatDef = RoR2.EquipmentCatalog.GetEquipmentDef(affix);
-                if (IsGooboEquipment(repeatDef) || IsTricorn(repeatDef) || IsSacrificeTotem(repeatDef)) affix = RoR2.EquipmentIndex.None;
-                if (affix == pair.Value) continue;
-                summon.inventory.SetEquipmentIndex(affix); stale.Add(summon); pendingEquipmentSync.Add(new KeyValuePair<CharacterMaster, RoR2.EquipmentIndex>(summon, affix));
+                var equipment = owner.inventory.currentEquipmentIndex; var equipmentDef = RoR2.EquipmentCatalog.GetEquipmentDef(equipment);
+                if (IsGooboEquipment(equipmentDef) || IsTricorn(equipmentDef) || IsSacrificeTotem(equipmentDef)) equipment = RoR2.EquipmentIndex.None;
+                if (equipment == pair.Value) continue;
+                summon.inventory.SetEquipmentIndex(equipment); stale.Add(summon); pendingEquipmentSync.Add(new KeyValuePair<CharacterMaster, RoR2.EquipmentIndex>(summon, equipment));
             }
             foreach (var summon in stale) snapshotEquipment.Remove(summon);
             foreach (var pair in pendingEquipmentSync) snapshotEquipment[pair.Key] = pair.Value;
@@ -2492,10 +2491,10 @@ namespace SummonSnapshotMod
             staleMasters.Clear();
             // These sets retain masters between ticks; purge destroyed masters during the same 1 Hz cleanup.
             ownedEligibleSummons.RemoveWhere(m => !m);
-            var liveOperatorInventories = new HashSet<CharacterMaster>(ownedOperatorDrones.Values);
-            var staleInventories = new List<CharacterMaster>();
-            foreach (CharacterMaster inventory in operatorInventoryFingerprints.Keys) if (!inventory || !liveOperatorInventories.Contains(inventory)) staleInventories.Add(inventory);
-            foreach (CharacterMaster inventory in staleInventories) operatorInventoryFingerprints.Remove(inventory);
+            var liveOperatorOwners = new HashSet<CharacterMaster>(ownedOperatorDrones.Values);
+            var staleOwners = new List<CharacterMaster>();
+            foreach (CharacterMaster owner in operatorInventoryFingerprints.Keys) if (!owner || !liveOperatorOwners.Contains(owner)) staleOwners.Add(owner);
+            foreach (CharacterMaster owner in staleOwners) operatorInventoryFingerprints.Remove(owner);
         }
 
         /// <summary>
