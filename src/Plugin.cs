@@ -775,7 +775,6 @@ namespace SummonSnapshotMod
             if (IsSquid(master, body)) return !showSquidItems.Value;
             if (!IsPlayerSummonVisual(master)) return false;
             string token = (master.name + " " + body.name + " " + body.GetDisplayName()).ToLowerInvariant();
-            if (IsSquid(master, body)) return !showSquidItems.Value;
             if (token.Contains("proliferation") || token.Contains("offshoot") || token.Contains("rexflower")) return !showRexItems.Value;
             if (token.Contains("engiturret") || token.Contains("engiwalker")) return !showEngineerItems.Value;
             if (IsPurchasedGunner(master, body)) return !showGunnerItems.Value;
@@ -2290,8 +2289,6 @@ namespace SummonSnapshotMod
                 members.Add(master);
             }
             // Read-only panel showing the minimum shared stacks of each group.
-            float panelWidth = Mathf.Min(520f, Screen.width * 0.45f);
-            float panelHeight = Mathf.Min(530f, Screen.height * 0.72f);
             /* The TAB debug panel intentionally uses the same GUI scale setting as F8. It clamps
                the scale if necessary so the visual width and height both remain on the screen. */
             float armyUiScale = Mathf.Clamp(inspectorScale.Value, 1f, 3f);
@@ -2300,9 +2297,9 @@ namespace SummonSnapshotMod
             float scaledScreenWidth = Screen.width / armyUiScale;
             float scaledScreenHeight = Screen.height / armyUiScale;
 
-            panelWidth = Mathf.Min(520f, scaledScreenWidth - 24f);
+            float panelWidth = Mathf.Min(520f, scaledScreenWidth - 24f);
             // 90 units are reserved because the panel starts 65 units down.
-            panelHeight = Mathf.Min(530f, scaledScreenHeight - 90f);
+            float panelHeight = Mathf.Min(530f, scaledScreenHeight - 90f);
             if (panelWidth < 200f || panelHeight < 150f) return;
 
             Matrix4x4 originalMatrix = GUI.matrix;
